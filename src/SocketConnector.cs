@@ -248,7 +248,7 @@ namespace Till.Browser.Connector {
             // Parse header & create receivingData & dissect protocol
             DeviceDataType type = DeviceDataType.Unknown;
             // A null result means the header could not be parsed, and the connection is closed.
-            byte[] singleHeader = this.parseHeader(buffer, out type, out this._receivingSession);
+            byte[] singleHeader = this.parseHeader(buffer, ref type, ref this._receivingSession);
             if (singleHeader == null) {
                // Fell off bed while reading data, probably connection problems, close connection
                 this.closeConnection();

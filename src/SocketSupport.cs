@@ -93,7 +93,7 @@ namespace Till.Browser.Connector
             // bound again soon after a restart.
             Socket socket = new Socket (AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             socket.SetSocketOption (SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
-            socket.SetSocketOption (SocketOptionLevel.Socket, SocketOptionName.DontLinger, true);
+            socket.LingerState = new LingerOption (false, 0);
             socket.SetSocketOption (SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             socket.SendBufferSize = 0x19000;
             socket.ReceiveBufferSize = 0x19000;
