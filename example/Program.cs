@@ -33,7 +33,7 @@ namespace Till.Browser.Connector.Example
             using (first)
             using (second)
             {
-                // The second end receives eight messages; the first one opens, the second one closes.
+                // Both ends must open; then the second end must receive eight messages and the close.
                 var opened = new CountdownEvent(2);
                 var received = new CountdownEvent(8);
                 var closed = new ManualResetEventSlim();
