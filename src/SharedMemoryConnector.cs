@@ -232,9 +232,8 @@ namespace Till.Browser.Connector
                 handleError(errorMessage);
             }
 
-            // Returns true after a caught exception too; failure is reported only through
-            // handleError.
-            return true;
+            // A caught exception is reported through handleError and returns false.
+            return errorMessage == null;
         }
 
     }

@@ -251,8 +251,10 @@ namespace Till.Browser.Connector
             {
                 return false;
             }
+            // No DACL present: the objects get the default DACL of the creator's token, not the
+            // null DACL that would let everyone open them.
             ok = Win32.SetSecurityDescriptorDacl(ref fileMapSecurityDescriptor,
-                true, IntPtr.Zero, false);
+                false, IntPtr.Zero, false);
             if (!ok)
             {
                 return false;
@@ -268,7 +270,7 @@ namespace Till.Browser.Connector
             Marshal.StructureToPtr(fileMapSecurityDescriptor, lpsecurity, false);
             securityAttributes.lpSecurityDescriptor = lpsecurity;
 
-            if (m_sharedData == null)
+            if (m_sharedData == null || m_sharedData.Size != _sharedDataSize + 12)
             {
                 // the protocol is
                 // 4 byte: id of data record
@@ -830,6 +832,7 @@ namespace Till.Browser.Connector
                 m_sharedData.Bytes = null;
             }
             closeHandle(ref _fileMapping);
+            _fileMappingCreated = false;
             closeHandle(ref _fileMappingMutex);
             closeHandle(ref _channelMutex);
             closeHandle(ref _dataWrittenEvent);

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Till.Browser.Connector.Tests
 {
+    [Collection(SharedMemoryConnectorTests.Collection)]
     public class ExampleTests
     {
         /// <summary>
