@@ -784,8 +784,12 @@ namespace Till.Browser.Connector
                         {
                             do
                             {
-                                Monitor.Wait(_receivedDataQueue);
-                            } while (_receivedDataQueue.Count == 0);
+                                Monitor.Wait(_receivedDataQueue, 100);
+                            } while (_receivedDataQueue.Count == 0 && !worker.CancellationPending);
+                        }
+                        if (_receivedDataQueue.Count == 0)
+                        {
+                            break;
                         }
 
                         buffer = _receivedDataQueue.Dequeue();

@@ -72,13 +72,15 @@ namespace Till.Browser.Connector {
             if (this.m_socketSupport.startListen(this._connectionDescriptor.PortToListen))
                 return true;
             // When both connect and listen fail, every handler is detached again so the failed
-            // SocketSupport no longer calls back into this connector.
+            // SocketSupport no longer calls back into this connector, and its sockets are released.
             this.m_socketSupport.ConnectEvent -= handleConnect;
             this.m_socketSupport.DataSentEvent -= handleDataSent;
             this.m_socketSupport.DataReceivedEvent -= handleDataReceived;
             this.m_socketSupport.DisconnectEvent -= handleDisconnect;
             this.m_socketSupport.setReceivingBuffer(null);
             this.m_socketSupport.ErrorOccurredEvent -= handleError;
+            this.m_socketSupport.Dispose();
+            this.m_socketSupport = null;
             return false;
         }
 

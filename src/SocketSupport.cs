@@ -370,7 +370,8 @@ namespace Till.Browser.Connector
         }
 
         /// <summary>
-        /// Connects synchronously. A failure returns false without raising an error event.
+        /// Connects synchronously. A failure closes the socket and returns false without raising an
+        /// error event.
         /// </summary>
         public bool startConnect (string host, int port)
         {
@@ -385,6 +386,7 @@ namespace Till.Browser.Connector
                 return true;
             }
             catch (SocketException) {
+                this._localSocket?.Close ();
             }
             return false;
         }
@@ -404,6 +406,7 @@ namespace Till.Browser.Connector
             }
             catch (Exception exception) {
                 this.raise_ErrorOccurredEvent ("Communication Start Listening Problem: " + exception.Message);
+                this._localSocket?.Close ();
             }
             return false;
         }

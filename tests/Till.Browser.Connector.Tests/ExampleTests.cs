@@ -10,8 +10,7 @@ namespace Till.Browser.Connector.Tests
     public class ExampleTests
     {
         /// <summary>
-        /// Main runs on the thread pool, as in the program itself: the shared-memory workers never
-        /// complete, and a synchronous test would wait for them in xunit's context.
+        /// Main runs on the thread pool, as in the program itself.
         /// </summary>
         [Fact]
         public async Task example_printsWhatBothPairsReceivedAndExitsZero()
