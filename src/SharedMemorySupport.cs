@@ -42,11 +42,11 @@ namespace Till.Browser.Connector
                 DisconnectEvent(msg);
             }
         }
-        private void raise_DataSentEvent(int num)
+        private void raise_DataSentEvent(int byteCount)
         {
             if (DataSentEvent != null)
             {
-                DataSentEvent(num);
+                DataSentEvent(byteCount);
             }
         }
         private void raise_DataReceivedEvent(ByteBuffer buffer)

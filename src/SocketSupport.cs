@@ -81,10 +81,10 @@ namespace Till.Browser.Connector
                 return;
             }
             // This cast assumes an IP endpoint, and createSocket only makes InterNetwork sockets.
-            string value = ((IPEndPoint)sockClient.RemoteEndPoint).Address.ToString ();
+            string remoteAddress = ((IPEndPoint)sockClient.RemoteEndPoint).Address.ToString ();
             this._clientSocket = sockClient;
             this.readyToReceive ();
-            this.raise_ConnectEvent (value);
+            this.raise_ConnectEvent (remoteAddress);
         }
 
         protected static Socket createSocket ()
@@ -107,17 +107,14 @@ namespace Till.Browser.Connector
         public void onClientConnect (IAsyncResult ar)
         {
             if (this._isStopping) {
-                var disconnectEvent = this.DisconnectEvent;
-                if (disconnectEvent != null) {
-                    disconnectEvent ("stopping...");
-                }
+                this.raise_DisconnectEvent ("stopping...");
                 return;
             }
             try {
                 // AsyncState carries the listening socket, as passed to BeginAccept in
                 // startListen.
-                Socket clientSocket = (Socket)ar.AsyncState;
-                 this.acceptConnection (clientSocket.EndAccept (ar));
+                Socket listeningSocket = (Socket)ar.AsyncState;
+                this.acceptConnection (listeningSocket.EndAccept (ar));
             }
             catch (SocketException exception) {
                 this.raise_ErrorOccurredEvent ("Client Connect Problem: " + exception.Message);
@@ -126,11 +123,11 @@ namespace Till.Browser.Connector
 
         private void raise_ConnectEvent (string host)
         {
-            Action<string> value = this.ConnectEvent;
-            if (value == null) {
+            var connectEvent = this.ConnectEvent;
+            if (connectEvent == null) {
                 return;
             }
-            value (host);
+            connectEvent (host);
         }
 
         private void raise_ErrorOccurredEvent (string msg)
@@ -151,13 +148,13 @@ namespace Till.Browser.Connector
             disconnectEvent (msg);
         }
 
-        private void raise_DataSentEvent (int num)
+        private void raise_DataSentEvent (int byteCount)
         {
             var dataSentEvent = this.DataSentEvent;
             if (dataSentEvent == null) {
                 return;
             }
-            dataSentEvent (num);
+            dataSentEvent (byteCount);
         }
 
         private void raise_DataReceivedEvent (byte[] buffer)
@@ -193,33 +190,27 @@ namespace Till.Browser.Connector
             try {
                 length = this._clientSocket.EndReceive (ar);
             }
-            catch (SocketException exception1) {
-                int errorCode = exception1.NativeErrorCode;
-                // 10054 is the Winsock code for a connection reset by the peer, and it is reported
-                // as a disconnect rather than an error.
-                if (errorCode.Equals (10054)) {
+            catch (SocketException exception) {
+                // A connection reset by the peer (Winsock code 10054) is reported as a disconnect
+                // rather than an error.
+                if (exception.NativeErrorCode == (int)SocketError.ConnectionReset) {
                     this.raise_DisconnectEvent ("remote party disconnected");
                     return;
                 }
-                this.raise_ErrorOccurredEvent ("Socket Communication End Receive Problem " + exception1.NativeErrorCode + ": " + exception1.Message);
+                this.raise_ErrorOccurredEvent ("Socket Communication End Receive Problem " + exception.NativeErrorCode + ": " + exception.Message);
             }
-            catch (Exception exception2) {
-                this.raise_ErrorOccurredEvent ("Communication End Receive Problem: " + exception2.Message);
+            catch (Exception exception) {
+                this.raise_ErrorOccurredEvent ("Communication End Receive Problem: " + exception.Message);
             }
             // Zero bytes means the peer closed the connection. It also happens after a caught
             // failure, since length stays 0, so an error is followed by a disconnect event.
             if (length == 0) {
-                var disconnectEvent = this.DisconnectEvent;
-                if (disconnectEvent != null) {
-                    disconnectEvent ("remote party disconnected");
-                }
+                this.raise_DisconnectEvent ("remote party disconnected");
                 return;
             }
-            int num = length + this._receivedBytes;
-            this._receivedBytes = num;
-            int awaitingBytes = this._awaitingBytes;
-            if (num < awaitingBytes) {
-                this.receivingData (num, awaitingBytes - num);
+            this._receivedBytes += length;
+            if (this._receivedBytes < this._awaitingBytes) {
+                this.receivingData (this._receivedBytes, this._awaitingBytes - this._receivedBytes);
                 return;
             }
             this.onRecievedAllData ();
@@ -231,18 +222,18 @@ namespace Till.Browser.Connector
                 return;
             }
             try {
-                int num = this._clientSocket.EndSend (ar);
-                this.raise_DataSentEvent (num);
+                int sentBytes = this._clientSocket.EndSend (ar);
+                this.raise_DataSentEvent (sentBytes);
             }
-            catch (SocketException exception1) {
-                if (exception1.NativeErrorCode.Equals (10054)) {
+            catch (SocketException exception) {
+                if (exception.NativeErrorCode == (int)SocketError.ConnectionReset) {
                     this.raise_DisconnectEvent ("remote party disconnected");
                     return;
                 }
-                this.raise_ErrorOccurredEvent ("Communication Socket Asynchronous End Send Problem " + exception1.NativeErrorCode + ": " + exception1.Message);
+                this.raise_ErrorOccurredEvent ("Communication Socket Asynchronous End Send Problem " + exception.NativeErrorCode + ": " + exception.Message);
             }
-            catch (Exception exception2) {
-                this.raise_ErrorOccurredEvent ("Communication Asynchronous End Send Problem: " + exception2.Message);
+            catch (Exception exception) {
+                this.raise_ErrorOccurredEvent ("Communication Asynchronous End Send Problem: " + exception.Message);
             }
         }
 
@@ -257,15 +248,15 @@ namespace Till.Browser.Connector
             try {
                 this._clientSocket.EndSend (ar);
             }
-            catch (SocketException exception1) {
-                if (exception1.NativeErrorCode.Equals (10054)) {
+            catch (SocketException exception) {
+                if (exception.NativeErrorCode == (int)SocketError.ConnectionReset) {
                     this.raise_DisconnectEvent ("remote party disconnected");
                     return;
                 }
-                this.raise_ErrorOccurredEvent ("Communication Socket Asynchronous End Send Header Problem " + exception1.NativeErrorCode + ": " + exception1.Message);
+                this.raise_ErrorOccurredEvent ("Communication Socket Asynchronous End Send Header Problem " + exception.NativeErrorCode + ": " + exception.Message);
             }
-            catch (Exception exception2) {
-                this.raise_ErrorOccurredEvent ("Communication Asynchronous End Send Header Problem: " + exception2.Message);
+            catch (Exception exception) {
+                this.raise_ErrorOccurredEvent ("Communication Asynchronous End Send Header Problem: " + exception.Message);
             }
         }
 
@@ -283,12 +274,10 @@ namespace Till.Browser.Connector
             if (data == null) {
                 return;
             }
-            int length = data.Length;
-            this._awaitingBytes = length;
+            this._awaitingBytes = data.Length;
             this._receivedBytes = 0;
-            int num2 = this._awaitingBytes;
-            if (num2 > 0) {
-                this.receivingData (0, num2);
+            if (this._awaitingBytes > 0) {
+                this.receivingData (0, this._awaitingBytes);
                 return;
             }
             this.onRecievedAllData ();
@@ -303,15 +292,15 @@ namespace Till.Browser.Connector
                 AsyncCallback callback = new AsyncCallback (this.onRecievingData);
                 this._clientSocket.BeginReceive (this._receivingBuffer, offset, bytes, SocketFlags.None, callback, this);
             }
-            catch (SocketException exception1) {
-                if (exception1.NativeErrorCode.Equals (10054)) {
+            catch (SocketException exception) {
+                if (exception.NativeErrorCode == (int)SocketError.ConnectionReset) {
                     this.raise_DisconnectEvent ("remote party disconnected");
                     return;
                 }
-                this.raise_ErrorOccurredEvent ("Communication Socket Begin Receive Problem " + exception1.NativeErrorCode + ": " + exception1.Message);
+                this.raise_ErrorOccurredEvent ("Communication Socket Begin Receive Problem " + exception.NativeErrorCode + ": " + exception.Message);
             }
-            catch (Exception exception2) {
-                this.raise_ErrorOccurredEvent ("Communication Begin Receive Problem: " + exception2.Message);
+            catch (Exception exception) {
+                this.raise_ErrorOccurredEvent ("Communication Begin Receive Problem: " + exception.Message);
             }
         }
 
@@ -328,15 +317,15 @@ namespace Till.Browser.Connector
                 AsyncCallback callback = isHeader ? new AsyncCallback (this.onSentHeader) : new AsyncCallback (this.onSentData);
                 this._clientSocket.BeginSend (buffer, offset, bytes, SocketFlags.None, callback, this);
             }
-            catch (SocketException exception1) {
-                if (exception1.NativeErrorCode.Equals (10054)) {
+            catch (SocketException exception) {
+                if (exception.NativeErrorCode == (int)SocketError.ConnectionReset) {
                     this.raise_DisconnectEvent ("remote party disconnected");
                     return;
                 }
-                this.raise_ErrorOccurredEvent ("Communication Socket Asynchronous Begin Send Problem " + exception1.NativeErrorCode + ": " + exception1.Message);
+                this.raise_ErrorOccurredEvent ("Communication Socket Asynchronous Begin Send Problem " + exception.NativeErrorCode + ": " + exception.Message);
             }
-            catch (Exception exception2) {
-                this.raise_ErrorOccurredEvent ("Communication Begin Asynchronous Send Problem: " + exception2.Message);
+            catch (Exception exception) {
+                this.raise_ErrorOccurredEvent ("Communication Begin Asynchronous Send Problem: " + exception.Message);
             }
         }
 
@@ -348,15 +337,15 @@ namespace Till.Browser.Connector
             try {
                 this._clientSocket.Send (buffer, offset, bytes, SocketFlags.None);
             }
-            catch (SocketException exception1) {
-                if (exception1.NativeErrorCode.Equals (10054)) {
+            catch (SocketException exception) {
+                if (exception.NativeErrorCode == (int)SocketError.ConnectionReset) {
                     this.raise_DisconnectEvent ("remote party disconnected");
                     return;
                 }
-                this.raise_ErrorOccurredEvent ("Communication Socket Synchronous Send Problem " + exception1.NativeErrorCode + ": " + exception1.Message);
+                this.raise_ErrorOccurredEvent ("Communication Socket Synchronous Send Problem " + exception.NativeErrorCode + ": " + exception.Message);
             }
-            catch (Exception exception2) {
-                this.raise_ErrorOccurredEvent ("Communication Synchronous Send Problem: " + exception2.Message);
+            catch (Exception exception) {
+                this.raise_ErrorOccurredEvent ("Communication Synchronous Send Problem: " + exception.Message);
             }
         }
 
@@ -412,7 +401,7 @@ namespace Till.Browser.Connector
         }
 
         /// <summary>
-        /// Probes the link with a zero-length non-blocking send. 10035 (would block) still counts
+        /// Probes the link with a zero-length non-blocking send. WouldBlock (10035) still counts
         /// as connected, and the original blocking mode is restored afterwards.
         /// </summary>
         public bool stillConnected ()
@@ -432,7 +421,7 @@ namespace Till.Browser.Connector
                     this._clientSocket.Send (buffer, 0, SocketFlags.None);
                     return true;
                 } catch (SocketException exception) {
-                    return exception.NativeErrorCode.Equals (10035);
+                    return exception.NativeErrorCode == (int)SocketError.WouldBlock;
                 }
             } finally {
                 this._clientSocket.Blocking = blocking;
@@ -450,20 +439,18 @@ namespace Till.Browser.Connector
                 try {
                     this._clientSocket.Shutdown (SocketShutdown.Both);
                 }
-                catch (SocketException exception1) {
-                    int errorCode = exception1.NativeErrorCode;
-                    // 10057 means the socket is not connected, which is expected on shutdown and
-                    // is not reported.
-                    if (!errorCode.Equals (10057)) {
-                        this.raise_ErrorOccurredEvent ("Communication Shutdown Problem: " + exception1.Message);
+                catch (SocketException exception) {
+                    // NotConnected (10057) is expected on shutdown and is not reported.
+                    if (exception.NativeErrorCode != (int)SocketError.NotConnected) {
+                        this.raise_ErrorOccurredEvent ("Communication Shutdown Problem: " + exception.Message);
                     }
                 }
                 try {
                     this._clientSocket.Disconnect (false);
                 }
-                catch (SocketException exception2) {
-                    if (!exception2.NativeErrorCode.Equals (10057)) {
-                        this.raise_ErrorOccurredEvent ("Communication Shutdown Problem: " + exception2.Message);
+                catch (SocketException exception) {
+                    if (exception.NativeErrorCode != (int)SocketError.NotConnected) {
+                        this.raise_ErrorOccurredEvent ("Communication Shutdown Problem: " + exception.Message);
                     }
                 }
                 try {
