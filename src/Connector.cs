@@ -130,8 +130,7 @@ namespace Till.Browser.Connector
             if (_status._connected)
             {
                 _status._statusText = "Connection closed";
-                var now = DateTime.Now;
-                _status._timeDisconnected = now;
+                _status._timeDisconnected = DateTime.Now;
                 _status._connected = false;
 
                 // Status is flipped to disconnected before shutdown so handleDisconnect, if
@@ -235,8 +234,7 @@ namespace Till.Browser.Connector
             try
             {
                 _status._connected = true;
-                var now = DateTime.Now;
-                _status._timeConnected = now;
+                _status._timeConnected = DateTime.Now;
                 _status._statusText = "Connected to " + connectedHost;
 
                 connectionEstablished();
@@ -256,14 +254,12 @@ namespace Till.Browser.Connector
         {
             try
             {
-                var status = _status;
-                if (!status._connected)
+                if (!_status._connected)
                 {
                     return;
                 }
-                status._connected = false;
-                var now = DateTime.Now;
-                _status._timeDisconnected = now;
+                _status._connected = false;
+                _status._timeDisconnected = DateTime.Now;
                 _status._statusText = "Disconnected (" + reason + ")";
 
                 shutdownConnection();
@@ -398,18 +394,17 @@ namespace Till.Browser.Connector
         /// </summary>
         private byte[] readHeader(BinaryReader binReader, ref DeviceDataType ddt, ref ConnectionSession session)
         {
-            byte[] headerBuffer = null;
             var tester = binReader.ReadInt16();
             if (tester != 0x1234)
             {
                 handleError("Fatal error - Unable to parse data header, the magic bytes are missing!");
-                return headerBuffer;
+                return null;
             }
             tester = binReader.ReadInt16();
             if (tester != 0x205)
             {
                 handleError("Error - Version mismatch. Received a valid header frame but from an unknown protocol version. Please update your software setup.");
-                return headerBuffer;
+                return null;
             }
 
             ddt = (DeviceDataType)binReader.ReadByte();
@@ -424,9 +419,7 @@ namespace Till.Browser.Connector
             // Skips the 7 padding bytes so the 80-byte data header starts at offset 20, matching
             // writeHeader.
             binReader.ReadBytes(7);
-            headerBuffer = binReader.ReadBytes(80);
-
-            return headerBuffer;
+            return binReader.ReadBytes(80);
         }
 
         public virtual void requestParameters()

@@ -5,10 +5,10 @@ namespace Till.Browser.Connector
     /// </summary>
     internal class QueueItem
     {
-        public QueueItem (byte[] h, byte[] d)
+        public QueueItem (byte[] header, byte[] data)
         {
-            this.header = h;
-            this.data = d;
+            this.header = header;
+            this.data = data;
         }
 
         public byte[] data;

@@ -16,7 +16,7 @@ namespace Till.Browser.Connector
         {
         }
 
-        private void dtor_SharedMemoryCommunicationHandler()
+        private void disposeSharedMemory()
         {
             if (_sharedMemory == null)
             {
@@ -36,7 +36,7 @@ namespace Till.Browser.Connector
             {
                 try
                 {
-                    dtor_SharedMemoryCommunicationHandler();
+                    disposeSharedMemory();
                 }
                 finally
                 {
@@ -61,8 +61,7 @@ namespace Till.Browser.Connector
         {
             try
             {
-                var now = DateTime.Now;
-                Status._timeReceiveStart = now;
+                Status._timeReceiveStart = DateTime.Now;
 
                 ConnectionSession session = null;
                 DeviceData deviceData;
@@ -118,8 +117,7 @@ namespace Till.Browser.Connector
                     return;
                 }
 
-                var receiveEnd = DateTime.Now;
-                Status._timeReceiveEnd = receiveEnd;
+                Status._timeReceiveEnd = DateTime.Now;
                 Status._bytesReceived = dataBuffer.Size;
 
                 notifyAboutReceivedData(deviceData, session);
@@ -141,8 +139,7 @@ namespace Till.Browser.Connector
         {
             try
             {
-                var now = DateTime.Now;
-                Status._timeSendEnd = now;
+                Status._timeSendEnd = DateTime.Now;
                 Status._bytesSend = bytes;
 
                 raise_SentDataEvent(bytes);
@@ -196,8 +193,7 @@ namespace Till.Browser.Connector
 
             string errorMessage = null;
 
-            var sendStart = DateTime.Now;
-            Status._timeSendStart = sendStart;
+            Status._timeSendStart = DateTime.Now;
             
             // send data
             try
@@ -212,8 +208,7 @@ namespace Till.Browser.Connector
                     return false;
                 }
 
-                var sendEnd = DateTime.Now;
-                Status._timeSendEnd = sendEnd;
+                Status._timeSendEnd = DateTime.Now;
                 Status._bytesSend = buffer.Length;
 
                 raise_SentDataEvent(buffer.Length);

@@ -111,9 +111,8 @@ namespace Till.Browser.Connector {
             if (this._useSendQueue && this._useAsynchronousSend) {
                 //occupied? add to queue!
                 lock (this._sendQueue) {
-                    int i = this._sendingInProgress;
-                    if (i <= 5) {
-                        this._sendingInProgress = i + 1;
+                    if (this._sendingInProgress <= 5) {
+                        this._sendingInProgress++;
                         doSend(createManagedHeader(data, session), data.getDataAsByteBuffer());
                     }
                     else {
@@ -154,8 +153,7 @@ namespace Till.Browser.Connector {
         /// here. In asynchronous mode it is recorded in handleDataSent.
         /// </summary>
         private void doSend(byte[] header, byte[] data) {
-            DateTime start = DateTime.Now;
-            this.Status._timeSendStart = start;
+            this.Status._timeSendStart = DateTime.Now;
             if (this._useAsynchronousSend) {
                 this.m_socketSupport.sendBytesAsynchronous(header, 0, header.Length, true);
                 this.m_socketSupport.sendBytesAsynchronous(data, 0, data.Length, false);
@@ -163,8 +161,7 @@ namespace Till.Browser.Connector {
             else {
                 this.m_socketSupport.sendBytesSynchronous(header, 0, header.Length);
                 this.m_socketSupport.sendBytesSynchronous(data, 0, data.Length);
-                DateTime end = DateTime.Now;
-                this.Status._timeSendEnd = end;
+                this.Status._timeSendEnd = DateTime.Now;
                 this.Status._bytesSend = data.Length;
                 this._sendingInProgress--;
                 this.raise_SentDataEvent(data.Length);
@@ -200,15 +197,13 @@ namespace Till.Browser.Connector {
         /// finished send's slot.
         /// </summary>
         private void handleDataSent(int byteCount) {
-            DateTime time = DateTime.Now;
-            this.Status._timeSendEnd = time;
+            this.Status._timeSendEnd = DateTime.Now;
             this.Status._bytesSend = byteCount;
             this.raise_SentDataEvent(byteCount);
             if (this._useSendQueue) {
-                QueueItem item;
                 lock (this._sendQueue) {
                     if (this._sendQueue.Count > 0) {
-                        item = this._sendQueue.Dequeue();
+                        QueueItem item = this._sendQueue.Dequeue();
                         this.doSend(item.header, item.data);
                     }
                     else {
@@ -231,22 +226,20 @@ namespace Till.Browser.Connector {
 
             if (this._receivingData != null) {
                 this._receivingData.setDataFromByteBuffer(buffer);
-                DateTime time = DateTime.Now;
-                this.Status._timeReceiveEnd = time;
+                this.Status._timeReceiveEnd = DateTime.Now;
                 this.Status._bytesReceived = buffer.Length;
                 this.notifyAboutReceivedData(this._receivingData, this._receivingSession);
                 // Reset currently receiving
                 this.m_socketSupport.setReceivingBuffer(new byte[100]);
-                if (this._receivingData is IDisposable) {
-                    ((IDisposable)this._receivingData).Dispose();
+                if (this._receivingData is IDisposable disposable) {
+                    disposable.Dispose();
                 }
                 this._receivingData = null;
                 this._receivingSession = null;
                 return;
             }
 
-            DateTime startTime = DateTime.Now;
-            this.Status._timeReceiveStart = startTime;
+            this.Status._timeReceiveStart = DateTime.Now;
             // Parse header & create receivingData & dissect protocol
             DeviceDataType type = DeviceDataType.Unknown;
             // A null result means the header could not be parsed, and the connection is closed.
