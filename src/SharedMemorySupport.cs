@@ -293,42 +293,40 @@ namespace Till.Browser.Connector
                     checkLastErrorAndNotify("chm");
                 }
             }
+            if (_connectionSemaphore == IntPtr.Zero)
             {
-                if (_connectionSemaphore == IntPtr.Zero)
+                _connectionSemaphore = Win32.CreateSemaphore(ref securityAttributes,
+                    2, 2, string.Format("{0}_{1}", prefix_, "till_connection_semaphore_asdfaskldfj3wejbjjijihj"));
+                int lastError = Marshal.GetLastWin32Error();
+                switch (lastError)
                 {
-                    _connectionSemaphore = Win32.CreateSemaphore(ref securityAttributes,
-                        2, 2, string.Format("{0}_{1}", prefix_, "till_connection_semaphore_asdfaskldfj3wejbjjijihj"));
-                    int lastError = Marshal.GetLastWin32Error();
-                    switch (lastError)
-                    {
-                        case 0:
-                            if (_connectionSemaphore != IntPtr.Zero
-                                && Win32.WaitForSingleObject(_connectionSemaphore, 0) == 0)
-                            {
-                                IsClient = false;
-                            }
-                            else
-                            {
-                                notifyErrorCreate("sem", 0);
-                            }
-                            break;
-                        case 183:
-                            if (signIn())
-                            {
-                                IsClient = true;
-                            }
-                            else
-                            {
-                                notifyErrorOpen("sem", 183);
-                            }
-                            break;
-                        case 5:
-                            notifyErrorAccessDenied("sem", 5);
-                            break;
-                        default:
-                            notifyError("sem", lastError);
-                            break;
-                    }
+                    case 0:
+                        if (_connectionSemaphore != IntPtr.Zero
+                            && Win32.WaitForSingleObject(_connectionSemaphore, 0) == 0)
+                        {
+                            IsClient = false;
+                        }
+                        else
+                        {
+                            notifyErrorCreate("sem", 0);
+                        }
+                        break;
+                    case 183:
+                        if (signIn())
+                        {
+                            IsClient = true;
+                        }
+                        else
+                        {
+                            notifyErrorOpen("sem", 183);
+                        }
+                        break;
+                    case 5:
+                        notifyErrorAccessDenied("sem", 5);
+                        break;
+                    default:
+                        notifyError("sem", lastError);
+                        break;
                 }
             }
 
@@ -933,9 +931,7 @@ namespace Till.Browser.Connector
             int writtenInPart;
 
             int remainingData = buffer.Size;
-            int remainingParts =
-                (int)(remainingData) /
-                _sharedDataSize;
+            int remainingParts = remainingData / _sharedDataSize;
 
             if (remainingData % _sharedDataSize == 0)
             {
@@ -946,10 +942,7 @@ namespace Till.Browser.Connector
                 int toWrite = Math.Min(remainingData, _sharedDataSize);
                 int count = written == 0 && remainingParts != 0 ?
                     buffer.Size : toWrite;
-                
-                {
-                    writtenInPart = writePart(buffer.Bytes + written, count, remainingParts);
-                }
+                writtenInPart = writePart(buffer.Bytes + written, count, remainingParts);
                 if (writtenInPart == 0 || toWrite != writtenInPart)
                 {
                     // abort
