@@ -424,7 +424,7 @@ namespace Till.Browser.Connector
 
         public virtual void requestParameters()
         {
-            requestParameters(default);
+            requestParameters(null);
         }
 
         public virtual void requestParameters(ConnectionSession session)
@@ -444,7 +444,7 @@ namespace Till.Browser.Connector
 
         public virtual void sendAcknowledge(string acknowledge)
         {
-            sendAcknowledge(acknowledge, default);
+            sendAcknowledge(acknowledge, null);
         }
 
         public virtual void sendAcknowledge(string acknowledge, ConnectionSession session)
@@ -462,7 +462,7 @@ namespace Till.Browser.Connector
 
         public virtual void sendData(DeviceData data)
         {
-            sendData(data, default);
+            sendData(data, null);
         }
 
         public virtual void sendData(DeviceData data, ConnectionSession session)
@@ -479,7 +479,7 @@ namespace Till.Browser.Connector
 
         public virtual void sendParameters(DeviceParameters parameters)
         {
-            sendParameters(parameters, default);
+            sendParameters(parameters, null);
         }
 
         public virtual void sendParameters(DeviceParameters parameters, ConnectionSession session)
@@ -497,7 +497,7 @@ namespace Till.Browser.Connector
 
         public virtual void sendScript(string script)
         {
-            sendScript(script, default);
+            sendScript(script, null);
         }
 
         public virtual void sendScript(string script, ConnectionSession session)
@@ -528,7 +528,7 @@ namespace Till.Browser.Connector
 
         public virtual void sendTextMessage(string message)
         {
-            sendTextMessage(message, default);
+            sendTextMessage(message, null);
         }
 
         public virtual void sendTextMessage(string message, ConnectionSession session)
@@ -546,7 +546,7 @@ namespace Till.Browser.Connector
 
         public virtual void sendTrigger(string trigger)
         {
-            sendTrigger(trigger, default);
+            sendTrigger(trigger, null);
         }
 
         public virtual void sendTrigger(string trigger, ConnectionSession session)
@@ -570,8 +570,8 @@ namespace Till.Browser.Connector
             }
 
             // A null session is encoded as id 0 and four zero protocol bytes.
-            uint sessionId = (session != default) ? session.getSessionId() : 0;
-            var protocolBytes = (session != default) ? session.getProtocol().getAsBuffer() : new byte[4];
+            uint sessionId = (session != null) ? session.getSessionId() : 0;
+            var protocolBytes = (session != null) ? session.getProtocol().getAsBuffer() : new byte[4];
 
             binWriter.Write((ushort)0x1234);
             binWriter.Write((ushort)0x205);

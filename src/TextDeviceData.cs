@@ -18,7 +18,7 @@ namespace Till.Browser.Connector
         {
             _deviceDataType = type;
             _text = text;
-            _textBuffer = default;
+            _textBuffer = null;
             // Counts characters, not bytes; the byte length used in the header is computed
             // separately from the encoded buffer.
             _textLength = (uint)text.Length;
@@ -27,8 +27,8 @@ namespace Till.Browser.Connector
         protected TextDeviceData(DeviceDataType type, uint textLength)
         {
             _deviceDataType = type;
-            _text = default;
-            _textBuffer = default;
+            _text = null;
+            _textBuffer = null;
             _textLength = textLength;
         }
 
