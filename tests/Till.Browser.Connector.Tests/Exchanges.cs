@@ -4,7 +4,8 @@ using Xunit;
 namespace Till.Browser.Connector.Tests
 {
     /// <summary>
-    /// Jobs 2 to 4 from one end of a connected pair to the other, for either transport.
+    /// Typed messages, parameters and sessions from one end of a connected pair to the other, for
+    /// either transport.
     /// </summary>
     public static class Exchanges
     {
