@@ -392,7 +392,7 @@ namespace Till.Browser.Connector
         /// Returns null on a bad magic or version and reports it via handleError; callers must
         /// treat null as an invalid frame. A short buffer throws EndOfStreamException instead.
         /// </summary>
-        private byte[] readHeader(BinaryReader binReader, ref DeviceDataType ddt, ref ConnectionSession session)
+        private byte[] readHeader(BinaryReader binReader, ref DeviceDataType type, ref ConnectionSession session)
         {
             var tester = binReader.ReadInt16();
             if (tester != 0x1234)
@@ -407,7 +407,7 @@ namespace Till.Browser.Connector
                 return null;
             }
 
-            ddt = (DeviceDataType)binReader.ReadByte();
+            type = (DeviceDataType)binReader.ReadByte();
 
             var protocolBytes = binReader.ReadBytes(4);
             var sessionId = (uint)binReader.ReadInt32();
